@@ -1,0 +1,9 @@
+using Dalvabex.Common.Infrastructure;
+
+namespace ui.brain.Brains
+{
+    /// <summary>
+    /// selectedFolder may be null when the volume name lookup fails.
+    /// </summary>
+    public delegate void FolderSelectedDelegate( LoggingContext loggigingContext, string selectedFolder, object callbackArguments );
+}

@@ -1,0 +1,11 @@
+namespace ui.brain.Messages
+{
+    /// <summary>
+    /// Result of a device activation as sent to the UI.
+    /// </summary>
+    public enum ActivateResult
+    {
+        Error,
+        Success
+    }
+}

@@ -1,0 +1,15 @@
+using System.Security.Cryptography.X509Certificates;
+using Dalvabex.Common;
+using Dalvabex.Common.Infrastructure;
+using Dalvabex.Client.Resources;
+using Dalvabex.API;
+using Dalvabex.Common.Services.Util;
+using Dalvabex.Common.IO;
+
+namespace ui.brain
+{
+    /// <summary>
+    /// updated tells whether the list changed; userState is passed through from the caller.
+    /// </summary>
+    public delegate void RefreshUserPolicySettingListHandler( bool updated, Dalvabex.API.UserPolicySettingList userPolicySettingsList, object userState );
+}
