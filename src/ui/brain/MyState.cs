@@ -3,8 +3,6 @@ using Dalvabex.Common;
 using Dalvabex.Common.Infrastructure;
 using Dalvabex.Client.Resources;
 using Dalvabex.API;
-using Dalvabex.Common.Services.Util;
-using Dalvabex.Common.IO;
 
 namespace ui.brain
 {

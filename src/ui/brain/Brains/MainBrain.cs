@@ -19,7 +19,6 @@ using Newtonsoft.Json.Linq;
 
 using ui.brain.Messages;
 using ui.brain.ProtectionService;
-using repository = ui.brain.Repositories;
 using ui.brain.StateHelpers;
 
 
