@@ -132,8 +132,9 @@ namespace tests
     }
 
     /// <summary>
-    /// The program's start (InitializeBrain.Go) with a window that records: the brain it shows, until
-    /// the session is disposed or the brain closes the app.
+    /// The program's start (InitializeBrain.Go) with a window that records: the brain it shows, whose
+    /// page says it is ready as a loaded page does, until the session is disposed or the brain closes
+    /// the app.
     /// </summary>
     public sealed class Session : IDisposable
     {
@@ -158,6 +159,7 @@ namespace tests
             _thread = new Thread(() => InitializeBrain.Go(args, context)) { IsBackground = true };
             _thread.Start();
             Assert.True(_shown.Wait(30000), "no window was shown");
+            Brain.SetUiReady();
         }
 
         public RecordingPuppet Puppet { get; } = new RecordingPuppet();
@@ -246,6 +248,41 @@ namespace tests
             {
                 _process.Kill();
             }
+        }
+    }
+
+    /// <summary>
+    /// A folder to protect: a.txt, b.txt, sub/c.txt, skip/x.txt (to exclude) and broken.txt, a symbolic
+    /// link to a missing file that the service can't read.
+    /// </summary>
+    public sealed class TestData : IDisposable
+    {
+        public TestData()
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "sub"));
+            Directory.CreateDirectory(Path.Combine(Folder, "skip"));
+            File.WriteAllText(Path.Combine(Folder, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(Folder, "b.txt"), "bravo bravo");
+            File.WriteAllText(Path.Combine(Folder, "sub", "c.txt"), "charlie");
+            File.WriteAllText(Path.Combine(Folder, "skip", "x.txt"), "excluded");
+            File.CreateSymbolicLink(Broken, Missing);
+        }
+
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "program-data-" + Guid.NewGuid().ToString("N"));
+
+        public string Broken => Path.Combine(Folder, "broken.txt");
+
+        public string Missing => Folder + "-missing.txt";
+
+        /// <summary>
+        /// The "All Files" category: this folder, less skip/.
+        /// </summary>
+        public string Category => $"{{\"name\":\"All Files\",\"folders\":[{{\"path\":\"{Folder}\",\"type\":\"Inclusion\"}},{{\"path\":\"{Folder}/skip\",\"type\":\"Exclusion\"}}]}}";
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+            File.Delete(Missing);
         }
     }
 }

@@ -30,7 +30,6 @@ namespace tests
             using (Session session = new Session())
             {
                 Assert.IsType<ActivationBrain>(session.Brain);
-                session.Brain.SetUiReady();
                 session.Puppet.WaitFor("SET_ACTIVATION_AUTO_CONFIG");
 
                 session.Brain.SendActivationInfo(Info("https://mgmt.example", TestService.ActivationCode));
@@ -69,6 +68,7 @@ namespace tests
             using (new TestService())
             using (Session session = new Session())
             {
+                session.Puppet.Clear();
                 session.Brain.SendActivationInfo(Info("https://mgmt.example", "0000"));
                 Assert.Equal("Activation_GetActivationInfo_AuthenticationError", (string)session.Puppet.WaitFor("SET_ACTIVATION_INFO_RESULT")["ActivationInfoError"]);
                 session.Puppet.Clear();
@@ -104,7 +104,6 @@ namespace tests
                 {
                     Assert.IsType<MainBrain>(session.Brain);
                     Assert.Equal("index.html#/?lang=en", session.Brain.Page);
-                    session.Brain.SetUiReady();
                     session.Puppet.WaitFor("SET_ALERTS_STATE", p => !p.ToString().Contains("AtRestEncryptionNotInitialized"));
                 }
                 using (Session session = new Session("-addfile"))

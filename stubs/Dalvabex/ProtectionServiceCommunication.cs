@@ -71,11 +71,20 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             new Thread(RunConnection) { IsBackground = true, Name = "ProtectionService connection" }.Start();
         }
 
+        /// <summary>
+        /// Closes the connection and waits up to the time given for the handlers to hear of it.
+        /// </summary>
         public void Dispose(LoggingContext loggingContext, int timeWillingToWaitMs)
         {
             _disposed = true;
             _client?.Close();
-            Eventing.SetConnectivity(MessageConnectivityStatus.ConnectionDisposed);
+            var handled = new ManualResetEventSlim();
+            Post(() =>
+            {
+                Eventing.SetConnectivity(MessageConnectivityStatus.ConnectionDisposed);
+                handled.Set();
+            });
+            handled.Wait(timeWillingToWaitMs);
             _callbacks.CompleteAdding();
         }
 

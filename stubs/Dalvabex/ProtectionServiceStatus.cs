@@ -102,12 +102,16 @@ namespace Dalvabex.Client.Infrastructure.ProtectionService
             foreach (var property in typeof(ProtectionServiceStatus).GetProperties())
             {
                 JToken token = snapshot[property.Name];
-                object previous = property.GetValue(this);
-                if (token == null || JToken.DeepEquals(token, ServiceMessage.ToToken(previous) ?? JValue.CreateNull()))
+                if (token == null)
                 {
                     continue;
                 }
+                object previous = property.GetValue(this);
                 object value = token.ToObject(property.PropertyType, ServiceMessage.Serializer);
+                if (JToken.DeepEquals(ServiceMessage.ToToken(value), ServiceMessage.ToToken(previous)))
+                {
+                    continue;
+                }
                 property.SetValue(this, value);
                 if (_changed.TryGetValue(property.Name, out Action<object, object> raise))
                 {
