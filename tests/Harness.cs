@@ -285,4 +285,49 @@ namespace tests
             File.Delete(Missing);
         }
     }
+
+    /// <summary>
+    /// A provisioned device with a folder to protect, for the main page's jobs.
+    /// </summary>
+    public abstract class ProvisionedDevice : IDisposable
+    {
+        protected ProvisionedDevice()
+        {
+            Session.Activate();
+        }
+
+        protected TestService Service { get; } = new TestService();
+
+        protected TestData Data { get; } = new TestData();
+
+        public void Dispose()
+        {
+            Service.Dispose();
+            Data.Dispose();
+        }
+
+        /// <summary>
+        /// More files, so that a job over them runs long enough to be caught running.
+        /// </summary>
+        protected void AddFiles(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                File.WriteAllText($"{Data.Folder}/more{i}.txt", "more");
+            }
+        }
+
+        /// <summary>
+        /// A session on the main page with the test folder protected and backed up.
+        /// </summary>
+        protected Session BackedUp()
+        {
+            Session session = new Session();
+            session.Brain.UpdateCategory(Data.Category);
+            session.Puppet.WaitFor("SET_POLICY_SAVE_RESULT");
+            session.Brain.StartScan();
+            session.Puppet.WaitFor("UPDATE_RECENT_ACTIVITY", p => p["Activities"].Any());
+            return session;
+        }
+    }
 }

@@ -10,35 +10,8 @@ namespace tests
     /// <summary>
     /// The main page's jobs on a provisioned device, through MainBrain as the start joins it.
     /// </summary>
-    public sealed class MainPageTests : IDisposable
+    public sealed class MainPageTests : ProvisionedDevice
     {
-        private readonly TestService _service = new TestService();
-        private readonly TestData _data = new TestData();
-
-        public MainPageTests()
-        {
-            Session.Activate();
-        }
-
-        public void Dispose()
-        {
-            _service.Dispose();
-            _data.Dispose();
-        }
-
-        /// <summary>
-        /// A session on the main page with the test folder protected and backed up.
-        /// </summary>
-        private Session BackedUp()
-        {
-            Session session = new Session();
-            session.Brain.UpdateCategory(_data.Category);
-            session.Puppet.WaitFor("SET_POLICY_SAVE_RESULT");
-            session.Brain.StartScan();
-            session.Puppet.WaitFor("UPDATE_RECENT_ACTIVITY", p => p["Activities"].Any());
-            return session;
-        }
-
         [Fact]
         public void Status_ReachesThePageAtStartAndConfigFollowsTheUserSettings()
         {
@@ -64,13 +37,13 @@ namespace tests
         {
             using (Session session = new Session())
             {
-                session.Brain.UpdateCategory(_data.Category);
+                session.Brain.UpdateCategory(Data.Category);
                 Assert.True((bool)session.Puppet.WaitFor("SET_POLICY_SAVE_RESULT")["Success"]);
                 JObject set = session.Puppet.WaitFor("SET_PROTECT_SET", p => p["Categories"][0]["Folders"].Count() == 2);
                 Assert.Equal("Exclusion", (string)set["Categories"][0]["Folders"][1]["Type"]);
 
                 session.Puppet.Clear();
-                session.Brain.UpdateCategory("{\"name\":\"Photos\",\"folders\":[{\"path\":\"" + _data.Folder + "/sub\",\"type\":\"Inclusion\"}]}");
+                session.Brain.UpdateCategory("{\"name\":\"Photos\",\"folders\":[{\"path\":\"" + Data.Folder + "/sub\",\"type\":\"Inclusion\"}]}");
                 session.Puppet.WaitFor("SET_PROTECT_SET", p => p["Categories"].Count() == 2);
                 session.Puppet.Clear();
                 session.Brain.DeleteCategory("{\"name\":\"All Files\"}");
@@ -85,12 +58,12 @@ namespace tests
             {
                 session.Puppet.WaitFor("COMPLETE_FORCED_SCAN");
                 session.Puppet.WaitFor("UPDATE_SCAN_STATE", p => (string)p["State"] == "Completed");
-                session.Puppet.WaitFor("UPDATE_PROCESSING_INFO", p => (string)p["CurrentFile"]["FilePath"] == Path.Combine(_data.Folder, "a.txt"));
+                session.Puppet.WaitFor("UPDATE_PROCESSING_INFO", p => (string)p["CurrentFile"]["FilePath"] == Path.Combine(Data.Folder, "a.txt"));
                 JObject stats = session.Puppet.WaitFor("UPDATE_BACKUP_STATS", p => (long)p["CatalogSummary"]["TotalFiles"] == 3);
                 Assert.Equal(5 + 11 + 7, (long)stats["CatalogSummary"]["TotalBytes"]);
                 session.Puppet.WaitFor("HOME_UPDATE_STATE", p => (DateTime)p["LastBackupTimeUtc"] > DateTime.UtcNow.AddMinutes(-1));
-                Assert.Equal("charlie", File.ReadAllText(Path.Combine(_service.Folder, "vault", _data.Folder.TrimStart('/'), "sub", "c.txt")));
-                Assert.False(File.Exists(Path.Combine(_service.Folder, "vault", _data.Folder.TrimStart('/'), "skip", "x.txt")));
+                Assert.Equal("charlie", File.ReadAllText(Path.Combine(Service.Folder, "vault", Data.Folder.TrimStart('/'), "sub", "c.txt")));
+                Assert.False(File.Exists(Path.Combine(Service.Folder, "vault", Data.Folder.TrimStart('/'), "skip", "x.txt")));
             }
         }
 
@@ -116,7 +89,7 @@ namespace tests
                 Assert.Equal("ViewFilesWithIssues", (string)alerts["Alerts"].First(a => (string)a["Key"] == "Alert_FileIssues")["Command"]);
 
                 session.Brain.ExecuteAlertCommand("{\"command\":\"ViewFilesWithIssues\"}");
-                Assert.Equal(_data.Broken, (string)session.Puppet.WaitFor("UPDATE_FILE_ISSUES")["Issues"].Single()["FilePath"]);
+                Assert.Equal(Data.Broken, (string)session.Puppet.WaitFor("UPDATE_FILE_ISSUES")["Issues"].Single()["FilePath"]);
                 session.Brain.ExecuteAlertCommand("{\"command\":\"Url\",\"url\":\"https://mgmt.example/console\"}");
                 session.Brain.ExecuteAlertCommand("{\"command\":\"UpdateClient\"}");
                 session.Brain.ExecuteAlertCommand("{\"command\":\"InitializeARE\"}");
@@ -164,15 +137,15 @@ namespace tests
         {
             using (Session session = new Session())
             {
-                session.Brain.UpdateCategory(_data.Category);
+                session.Brain.UpdateCategory(Data.Category);
                 session.Puppet.WaitFor("SET_POLICY_SAVE_RESULT");
                 var verdicts = new[]
                 {
                     ("/", "ProtectTask_EditRuleDiag_LocationValidation_CannotSelectDrive"),
                     (null, "ProtectTask_EditRuleDiag_UnableToValidateLocation"),
-                    (_data.Folder + "/none", "ProtectTask_EditRuleDiag_LocationValidation_IllegalPath"),
+                    (Data.Folder + "/none", "ProtectTask_EditRuleDiag_LocationValidation_IllegalPath"),
                     ("/proc/self", "ProtectTask_EditRuleDiag_LocationValidation_DriveDoesNotSupport"),
-                    (_data.Folder + "/skip", "ProtectTask_EditRuleDiag_LocationValidation_CanNotProtect")
+                    (Data.Folder + "/skip", "ProtectTask_EditRuleDiag_LocationValidation_CanNotProtect")
                 };
                 foreach (var (folder, error) in verdicts)
                 {
@@ -180,9 +153,9 @@ namespace tests
                     session.Brain.OnFolderSelected(new LoggingContext(true, "[Tests]", "Folder"), folder, "All Files");
                     Assert.Equal(error, (string)session.Puppet.WaitFor("SELECT_FOLDER_ERROR")["Error"]);
                 }
-                session.Puppet.NextFolder = _data.Folder + "/sub";
+                session.Puppet.NextFolder = Data.Folder + "/sub";
                 session.Brain.SelectFolder("All Files");
-                Assert.Equal(_data.Folder + "/sub", (string)session.Puppet.WaitFor("SELECT_FOLDER")["Folder"]);
+                Assert.Equal(Data.Folder + "/sub", (string)session.Puppet.WaitFor("SELECT_FOLDER")["Folder"]);
             }
         }
     }

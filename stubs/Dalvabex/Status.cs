@@ -74,6 +74,7 @@ namespace Dalvabex.Client.Infrastructure
     public class VaultEraseProcessingInformation
     {
         public Guid JobId { get; set; }
+        public Dalvabex.API.ProcessingState State { get; set; }
         public int TotalFiles { get; set; }
         public int FilesErased { get; set; }
     }

@@ -282,7 +282,6 @@ namespace ProtectionService
             var download = new TransferProcessingInformation { TransferStatus = TransferStatus.Transferring, EstimatedTransferBytesRemaining = job.Files.Sum(f => f.FileSize) };
             Step(() =>
             {
-                SetJobState(restore, ProcessingState.Preparing);
                 _status.CurrentActivity = new CurrentActivity { ActivityType = job.Type, JobId = job.Id, State = ProcessingState.Preparing };
                 if (restore)
                 {
@@ -292,6 +291,7 @@ namespace ProtectionService
                 {
                     _status.CurrentVaultEraseProcessingInformation = new VaultEraseProcessingInformation { JobId = job.Id, TotalFiles = job.Files.Count };
                 }
+                SetJobState(restore, ProcessingState.Preparing);
                 Raise("JobInformationEvent", job.Information(JobState.Running));
             });
             Step(() =>
@@ -350,6 +350,7 @@ namespace ProtectionService
             else
             {
                 _status.VaultEraseProcessingState = state;
+                _status.CurrentVaultEraseProcessingInformation.State = state;
             }
         }
 
