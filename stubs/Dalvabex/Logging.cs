@@ -21,15 +21,11 @@ namespace Dalvabex.Common.Infrastructure
 
     public class LoggingContext
     {
-        public bool Enabled { get; }
         public string Tag { get; }
-        public string Description { get; }
 
         public LoggingContext(bool enabled, string tag, string description)
         {
-            Enabled = enabled;
             Tag = tag;
-            Description = description;
         }
     }
 
