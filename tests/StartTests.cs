@@ -161,7 +161,7 @@ namespace tests
             using (new TestService())
             using (MacProgram program = new MacProgram("10.13"))
             {
-                program.WaitForLine("load ");
+                Assert.StartsWith("load file:///", program.WaitForLine("load "));
                 program.Type("SetUiReady");
                 Assert.Contains("SET_ACTIVATION_AUTO_CONFIG", program.WaitForLine("dispatchAction("));
                 program.Type("navigate http://example.com/elsewhere");

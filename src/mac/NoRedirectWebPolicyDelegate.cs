@@ -36,6 +36,7 @@ namespace mac
         {
             Console.WriteLine( request.Url );
             NSWorkspace.SharedWorkspace.OpenUrl( request.Url );
+            decisionToken.PerformSelector( new ObjCRuntime.Selector( "ignore" ), null, 0 );
         }
 
         public override void DecidePolicyForNavigation (WebView webView, NSDictionary actionInformation, NSUrlRequest request, WebFrame frame, NSObject decisionToken)

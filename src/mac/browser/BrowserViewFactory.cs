@@ -57,7 +57,7 @@ namespace mac.browser
         {
             // Caches are bypassed so the freshly copied files are always read; the timeout is 500
             // seconds.
-            _webView.MainFrame.LoadRequest( new NSUrlRequest( new NSUrl( url ), (NSUrlRequestCachePolicy)NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 ) );
+            _webView.MainFrame.LoadRequest( new NSUrlRequest( new NSUrl( "file://" + url ), (NSUrlRequestCachePolicy)NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 ) );
         }
 
         public void Dispose()
