@@ -190,6 +190,27 @@ namespace tests
     }
 
     /// <summary>
+    /// Runs what the service client posts at once, on its reading thread, and keeps the exception
+    /// that a handler lets out.
+    /// </summary>
+    public sealed class CatchingContext : SynchronizationContext
+    {
+        public Exception Error { get; private set; }
+
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            try
+            {
+                callback(state);
+            }
+            catch (Exception e)
+            {
+                Error = e;
+            }
+        }
+    }
+
+    /// <summary>
     /// The program itself (src/mac) as a process: its standard input and output are the page and the screen.
     /// </summary>
     public sealed class MacProgram : IDisposable

@@ -1,5 +1,8 @@
+using System.Threading;
 using Dalvabex.API;
+using Dalvabex.Client.Infrastructure.Configuration;
 using Dalvabex.Common.Infrastructure;
+using ui.brain;
 using ui.brain.Brains;
 using ui.brain.Helpers;
 using ui.brain.ProtectionService;
@@ -111,6 +114,18 @@ namespace tests
                     Assert.IsType<AddFileBrain>(session.Brain);
                 }
             }
+
+            // Asked again when the service does not answer, the state of the earlier start is not judged.
+            LoggingContext loggingContext = new LoggingContext(true, "[Tests]", "InitializeAtRestEncryption");
+            ProtectionServiceWrapper protectionService = new ProtectionServiceWrapper(loggingContext);
+            try
+            {
+                Assert.Equal(-4, InitializeAtRestEncryption.Go(loggingContext, protectionService, new ClientPolicySetting(), true, false));
+            }
+            finally
+            {
+                protectionService.Dispose(loggingContext, 0);
+            }
         }
 
         [Fact]
@@ -127,6 +142,36 @@ namespace tests
             finally
             {
                 protectionService.Dispose(loggingContext, 0);
+            }
+        }
+
+        [Fact]
+        public void PolicyChange_BeforeTheBrainIsSet_IsPassedOver()
+        {
+            using (new TestService())
+            {
+                LoggingContext loggingContext = new LoggingContext(true, "[Tests]", "PolicyChange");
+                ProtectionServiceWrapper protectionService = new ProtectionServiceWrapper(loggingContext);
+                CatchingContext callbacks = new CatchingContext();
+                protectionService.SynchronizationContext = callbacks;
+                UserPolicySettings.ProtectionService = protectionService;
+                try
+                {
+                    Assert.True(protectionService.ServerOnlineEvent.WaitOne(10000));
+                    UserPolicySettingList before = UserPolicySettings.Current;
+                    protectionService.SaveUserPolicyConfiguration(loggingContext, new SaveConfigurationInput { Configuration = new PolicyConfiguration() }, null, null);
+                    Assert.True(SpinWait.SpinUntil(() => !ReferenceEquals(before, UserPolicySettings.Current), 10000));
+
+                    // The refresh's callback has ended once a later answer has come.
+                    ManualResetEventSlim answered = new ManualResetEventSlim();
+                    protectionService.GetUserPolicySettings(loggingContext, new GetUserPolicySettingInput(), (response, input, output, state) => answered.Set(), null);
+                    Assert.True(answered.Wait(10000));
+                    Assert.Null(callbacks.Error);
+                }
+                finally
+                {
+                    protectionService.Dispose(loggingContext, 0);
+                }
             }
         }
 

@@ -386,7 +386,7 @@ namespace ui.brain.Brains
         /// <summary>
         /// This runs when the protection service answers the forced scan. It always sends
         /// CompleteForcedScanMessage, whatever the result. The result values are read only for
-        /// ALLTIMING logging, and a null message there would throw and skip the completion message.
+        /// ALLTIMING logging, where a null message logs empty values.
         /// </summary>
         private void ForceAScanCommandCompleted(MessageResponse messageResponse, EmptyMessage emptyMessage, SimpleStringMessage simpleStringMessage, object callerState)
         {
@@ -399,8 +399,8 @@ namespace ui.brain.Brains
                     if (logging.MethodLogLevel == LogLevel.ALLTIMING)
                     {
                         StringBuilder logMsg = new StringBuilder();
-                        logMsg.AppendLine("Return message success = " + simpleStringMessage.Success.ToString());
-                        logMsg.AppendLine("Return message value = " + simpleStringMessage.Value);
+                        logMsg.AppendLine("Return message success = " + simpleStringMessage?.Success.ToString());
+                        logMsg.AppendLine("Return message value = " + simpleStringMessage?.Value);
                         logging.Log(LogLevel.ALLTIMING, "Return from user forcing a scan", logMsg.ToString());
                     }
 
@@ -737,8 +737,8 @@ namespace ui.brain.Brains
         }
 
         /// <summary>
-        /// Disposing more than once has no effect. Only the timer is released. Errors are
-        /// swallowed, and the object is still marked as disposed afterwards.
+        /// Disposing more than once has no effect. The timer and the policy lookup event are
+        /// released. Errors are swallowed, and the object is still marked as disposed afterwards.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -751,6 +751,7 @@ namespace ui.brain.Brains
                         _timer.Dispose();
                         _timer = null;
                     }
+                    _policyLookupEvent.Dispose();
                 }
                 catch { ;}
                 finally { _disposed = true; }

@@ -50,9 +50,11 @@ namespace ui.brain.Helpers
                 // context must not need this thread to run the handler.
                 protectionServiceCommunication.SynchronizationContext = SynchronizationContext.Current;
                 // The event is manual-reset and shared across calls, so it must be cleared before
-                // each request. Otherwise a signal left from an earlier request would end the wait
-                // at once.
+                // each request, and so must the stored output. Otherwise a signal or a state left
+                // from an earlier request would end the wait at once or be judged in place of this
+                // reply.
                 _GetAreStateCompleted.Reset();
+                _GetAreStateOutput = null;
 
                 // The request is asynchronous. The result arrives through
                 // GetAtRestEncryptionStatePostInitCompleted, which stores it in shared static
@@ -62,7 +64,7 @@ namespace ui.brain.Helpers
 
                 // Wait in milliseconds, so a policy of 30 seconds waits 30000. The wait fails
                 // either on timeout or when the handler fired without storing output. A failed
-                // outcome still sets the event but leaves the output unchanged.
+                // outcome still sets the event but stores no output.
                 if (!_GetAreStateCompleted.WaitOne(clientPolicySettings.ClientTimeoutWaitForIpcSeconds * 1000) || _GetAreStateOutput == null)
                 {
                     FailedAreInitDueToCommTimeout(mLog, performVisualAreInitialization);
@@ -88,15 +90,15 @@ namespace ui.brain.Helpers
 
                 // Retreive Encryption state again to check result
                 _GetAreStateCompleted.Reset();
+                _GetAreStateOutput = null;
 
                 // Re-queries the state because InitializeEncryption gives no result of its own
                 // here. The reply to this second query decides the outcome.
                 protectionServiceCommunication.GetAtRestEncryptionInitState(loggingContext, new EmptyMessage(),
                     new CommandCompletedHandler<EmptyMessage, GetAtRestEncryptionStateOutput>(GetAtRestEncryptionStatePostInitCompleted), null);
 
-                // The result of this wait is ignored. After a timeout, the null check below sees
-                // only what the handler has stored so far, and that can still be the reply to the
-                // first query.
+                // The result of this wait is ignored. The output was cleared before the query, so
+                // after a timeout or a failed outcome the null check below finds nothing stored.
                 _GetAreStateCompleted.WaitOne(clientPolicySettings.ClientTimeoutWaitForIpcSeconds * 1000);
 
                 if (_GetAreStateOutput == null)
@@ -188,8 +190,8 @@ namespace ui.brain.Helpers
             var logContext = new LoggingContext(true, @"[HybridAppStartup]", "ARE Init Completed");
             using (var mLog = new MethodLogging(logContext, "InitializeAtRestEncryption.GetAtRestEncryptionStatePostInitCompleted"))
             {
-                // On a failed outcome the earlier output is kept, not cleared. The event is still
-                // set below so the waiting caller never hangs until timeout.
+                // On a failed outcome nothing is stored, and Go cleared the output before asking.
+                // The event is still set below so the waiting caller never hangs until timeout.
                 if (messageResponse.MessageOutcome != MessageOutcome.CompletedSucessfully)
                 {
                     mLog.Log(LogLevel.Error, "Failure to get message response from GetAtRestEncryptionState call.",

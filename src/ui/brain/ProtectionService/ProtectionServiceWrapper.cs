@@ -262,12 +262,16 @@ namespace ui.brain.ProtectionService
 
         /// <summary>
         /// Refresh callback for PolicyChangedEvent. It forwards the updated flag, the refreshed
-        /// list and userState unchanged to the brain under a new logging context.
+        /// list and userState unchanged to the brain, once one is attached, under a new logging
+        /// context.
         /// </summary>
         private void ProcessPolicySetChange(bool updated, UserPolicySettingList userPolicySettingsList, object userState)
         {
             var loggingContext = new LoggingContext(false, "[HybridAppCommunication]", "Process Policy Set Change");
-            _brain.OnProcessPolicySetChange(loggingContext, updated, userPolicySettingsList, userState);
+            if (_brain != null)
+            {
+                _brain.OnProcessPolicySetChange(loggingContext, updated, userPolicySettingsList, userState);
+            }
         }
 
         #region ProtectionService Wrapper Property/Method implementations
