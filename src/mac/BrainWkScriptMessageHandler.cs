@@ -23,7 +23,7 @@ namespace mac
 
         public override void DidReceiveScriptMessage( WKUserContentController userContentController, WKScriptMessage message )
         {
-            LoggingContext loggingContext = new LoggingContext( true, "[HybridAppCommunication]", "MyWkScriptMessageHandler.DidReceiveScriptMessage" );
+            LoggingContext loggingContext = new LoggingContext( true, "[HybridAppCommunication]", "BrainWkScriptMessageHandler.DidReceiveScriptMessage" );
             using (var logging = new MethodLogging( loggingContext, "BrainWkScriptMessageHandler.DidReceiveScriptMessage" ))
             {
                 Type type = _brain.GetType();

@@ -382,10 +382,10 @@ namespace mac
                                     else
                                     {
                                         NSError err = new NSError();
-                                        NSObject result2 = new NSObject();
-                                        if ( url.TryGetResource( new NSString( "NSURLVolumeNameKey" ), out result2, out err ) )
+                                        NSObject volumeName = new NSObject();
+                                        if ( url.TryGetResource( new NSString( "NSURLVolumeNameKey" ), out volumeName, out err ) )
                                         {
-                                            wdFolderPath = "/Volumes/" + result2.ToString() + url.Path;
+                                            wdFolderPath = "/Volumes/" + volumeName.ToString() + url.Path;
 
                                             callback.Invoke( subContext, wdFolderPath, callbackArguments );
                                         }
@@ -451,7 +451,7 @@ namespace mac
 
 		public void VisitWebsiteLink(LoggingContext loggingContext)
 		{
-			using ( var logging = new MethodLogging( loggingContext, "WinMainForm.OpenWebsiteLink" ) )
+			using ( var logging = new MethodLogging( loggingContext, "Window.VisitWebsiteLink" ) )
 			{
 				try
 				{

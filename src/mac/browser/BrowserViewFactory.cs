@@ -57,7 +57,7 @@ namespace mac.browser
         {
             // Caches are bypassed so the freshly copied files are always read; the timeout is 500
             // seconds.
-            _webView.MainFrame.LoadRequest( new NSUrlRequest( new NSUrl( "file://" + url ), (NSUrlRequestCachePolicy)NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 ) );
+            _webView.MainFrame.LoadRequest( new NSUrlRequest( new NSUrl( "file://" + url ), NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 ) );
         }
 
         public void Dispose()
@@ -87,7 +87,7 @@ namespace mac.browser
             _brain = brain;
 
             WebKit.WKUserContentController userContentController = new WebKit.WKUserContentController();
-            var v = new WebKit.WKWebViewConfiguration { UserContentController = userContentController };
+            var configuration = new WebKit.WKWebViewConfiguration { UserContentController = userContentController };
 
             var handler = new BrainWkScriptMessageHandler( brain );
             // Only public instance methods taking nothing or one string get a handler, matching
@@ -102,7 +102,7 @@ namespace mac.browser
                 }
             }
 
-            _wkWebView = new WebKit.WKWebView( frame, v )
+            _wkWebView = new WebKit.WKWebView( frame, configuration )
             {
                 AutoresizingMask = mask
             };
@@ -122,12 +122,7 @@ namespace mac.browser
 
         public void LoadUrl( string url )
         {
-            //fileUrl
-            var fileString = "file://" + url;
-            // requestUrl
-            var pageReq = new NSUrlRequest( new NSUrl( fileString ), (NSUrlRequestCachePolicy)NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 );
-
-            _wkWebView.LoadRequest( pageReq );
+            _wkWebView.LoadRequest( new NSUrlRequest( new NSUrl( "file://" + url ), NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, 500 ) );
         }
 
         public void Dispose()
