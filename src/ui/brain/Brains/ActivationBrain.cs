@@ -283,7 +283,7 @@ namespace ui.brain.Brains
         private void ActivateDeviceCompleted(MessageResponse messageResponse, ActivationInput activationInput, ActivationOutcome activationOutcome, object userState)
         {
             LoggingContext loggingContext = new LoggingContext(true, @"[HybridAppCommunication]", "ActivationBrain.ActivateDeviceCompleted");
-            using (MethodLogging mLog = new MethodLogging(loggingContext, "ActivationForm.ActivateDeviceCompleted"))
+            using (MethodLogging mLog = new MethodLogging(loggingContext, "ActivationBrain.ActivateDeviceCompleted"))
             {
                 try
                 {

@@ -167,7 +167,7 @@ namespace ui.brain.Brains
         public virtual void OnCurrentRestoreFileBeingProcessedChanged(LoggingContext loggingContext, RestoreFileProcessingInformation restoreFileProcessingInformation) => LogCall(loggingContext, nameof(OnCurrentRestoreFileBeingProcessedChanged));
         public virtual void OnDeviceLevelIssuesChanged(LoggingContext loggingContext, DeviceLevelIssues deviceLevelIssues) => LogCall(loggingContext, nameof(OnDeviceLevelIssuesChanged));
         public virtual void OnDeviceIdChanged(LoggingContext loggingContext, object sender, EventArgs e) => LogCall(loggingContext, nameof(OnDeviceIdChanged));
-        public virtual void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation uploadProcessingInformation) => LogCall(loggingContext, nameof(OnDownloadProcessingInformationChanged));
+        public virtual void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation downloadProcessingInformation) => LogCall(loggingContext, nameof(OnDownloadProcessingInformationChanged));
         public virtual void OnFileProcessingStateChanged(LoggingContext loggingContext, ProcessingState currentState, ProcessingState previousState) => LogCall(loggingContext, nameof(OnFileProcessingStateChanged));
         public virtual void OnFilesRequiringProcessingCountChanged(LoggingContext loggingContext, int currentCount) => LogCall(loggingContext, nameof(OnFilesRequiringProcessingCountChanged));
         public virtual void OnIssueSummaryChanged(LoggingContext loggingContext, IssueSummary issueSummary) => LogCall(loggingContext, nameof(OnIssueSummaryChanged));

@@ -5,5 +5,5 @@ namespace ui.brain.Brains
     /// <summary>
     /// selectedFolder may be null when the volume name lookup fails.
     /// </summary>
-    public delegate void FolderSelectedDelegate( LoggingContext loggigingContext, string selectedFolder, object callbackArguments );
+    public delegate void FolderSelectedDelegate( LoggingContext loggingContext, string selectedFolder, object callbackArguments );
 }

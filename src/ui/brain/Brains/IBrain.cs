@@ -77,12 +77,9 @@ namespace ui.brain.Brains
         void OnDeviceIdChanged(
             LoggingContext loggingContext,
             object sender, EventArgs e);
-        /// <summary>
-        /// The parameter is named uploadProcessingInformation but carries download progress.
-        /// </summary>
         void OnDownloadProcessingInformationChanged(
             LoggingContext loggingContext,
-            TransferProcessingInformation uploadProcessingInformation
+            TransferProcessingInformation downloadProcessingInformation
         );
         /// <summary>
         /// State handlers get both the current and previous state so a transition can be told apart

@@ -182,9 +182,9 @@ namespace ui.brain.Brains
         /// </summary>
         private void OnTimerTick(object state)
         {
-            LoggingContext loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "BrainBase.OnTimerTick");
+            LoggingContext loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "MainBrain.OnTimerTick");
 
-            using (MethodLogging method = new MethodLogging(loggingContext, "BrainBase.OnTimerTick"))
+            using (MethodLogging method = new MethodLogging(loggingContext, "MainBrain.OnTimerTick"))
             {
                 try
                 {
@@ -213,9 +213,9 @@ namespace ui.brain.Brains
 
         private void RefreshUserPolicySettingListHandler(bool updated, UserPolicySettingList userPolicySettingsList, object userState)
         {
-            LoggingContext loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "BrainBase.RefreshUserPolicySettingListHandler");
+            LoggingContext loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "MainBrain.RefreshUserPolicySettingListHandler");
 
-            using (MethodLogging method = new MethodLogging(loggingContext, "BrainBase.RefreshUserPolicySettingListHandler"))
+            using (MethodLogging method = new MethodLogging(loggingContext, "MainBrain.RefreshUserPolicySettingListHandler"))
             {
                 if (null != userPolicySettingsList)
                 {
@@ -272,22 +272,22 @@ namespace ui.brain.Brains
                         // If the local configuration has no override, this stays empty.
                         // CreateUrlFromFormat then writes the finished URL back into this same
                         // variable.
-                        String helpUrlConfigOfride = String.Empty;
+                        String helpUrl = String.Empty;
 
                         ClientLocalConfiguration clientLocalConfiguration = DalvabexConfiguration.GetConfiguration<ClientLocalConfiguration>("Policy", "ClientLocalSettings", new ClientLocalConfiguration());
                         if (!String.IsNullOrEmpty(clientLocalConfiguration.HelpUrlConfigOverride))
                         {
-                            helpUrlConfigOfride = clientLocalConfiguration.HelpUrlConfigOverride;
+                            helpUrl = clientLocalConfiguration.HelpUrlConfigOverride;
                         }
 
                         String cultureInfoName = DalvabexConfiguration.GetConfiguration<ResourceConfiguration>("Resources", "ResourcePolicy", new ResourceConfiguration()).CultureInfoName;
 
                         // the protection service URL is only valid is we are registered.
-                        if (UrlHelper.CreateUrlFromFormat(UrlIdentifiers.Help, _protectionService.DeviceHasBeenProvisionedOutput.LastActivationUrl, helpUrlConfigOfride, cultureInfoName, out helpUrlConfigOfride))
+                        if (UrlHelper.CreateUrlFromFormat(UrlIdentifiers.Help, _protectionService.DeviceHasBeenProvisionedOutput.LastActivationUrl, helpUrl, cultureInfoName, out helpUrl))
                         {
                             // Support opens only when a URL could be built. If it could not, the
                             // request is dropped and nothing is sent to the interface.
-                            BrainPuppet.OpenSupport(loggingContext, helpUrlConfigOfride);
+                            BrainPuppet.OpenSupport(loggingContext, helpUrl);
                         }
                     }
                     finally
@@ -473,10 +473,10 @@ namespace ui.brain.Brains
             _restoreStateHelper.OnCurrentRestoreFileBeingProcessedChanged(loggingContext);
         }
 
-        public override void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation uploadProcessingInformation)
+        public override void OnDownloadProcessingInformationChanged(LoggingContext loggingContext, TransferProcessingInformation downloadProcessingInformation)
         {
             UiIsReadyHelper.WaitUntilUiIsReady(this, nameof(OnDownloadProcessingInformationChanged));
-            base.OnDownloadProcessingInformationChanged(loggingContext, uploadProcessingInformation);
+            base.OnDownloadProcessingInformationChanged(loggingContext, downloadProcessingInformation);
             _restoreStateHelper.OnDownloadProcessingInformationChanged(loggingContext);
         }
 

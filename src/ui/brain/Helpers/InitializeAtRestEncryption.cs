@@ -43,7 +43,7 @@ namespace ui.brain.Helpers
 
             using (var mLog = new MethodLogging(loggingContext, "InitializeARE.Go"))
             {
-                #region Retreive Encryption Information from service
+                #region Retrieve Encryption Information from service
 
                 // Hands the caller's synchronization context to the service so the completion
                 // handler can be posted back to it. The wait below blocks this thread, so that
@@ -71,7 +71,7 @@ namespace ui.brain.Helpers
                     return -4;
                 }
 
-                #endregion Retreive Encryption Information from service
+                #endregion Retrieve Encryption Information from service
 
                 #region Do ARE Initialization
 
@@ -88,7 +88,7 @@ namespace ui.brain.Helpers
                 // Do the encryption setup
                 protectionServiceCommunication.InitializeEncryption(loggingContext, _GetAreStateOutput);
 
-                // Retreive Encryption state again to check result
+                // Retrieve Encryption state again to check result
                 _GetAreStateCompleted.Reset();
                 _GetAreStateOutput = null;
 
@@ -217,7 +217,7 @@ namespace ui.brain.Helpers
         private static GetAtRestEncryptionStateOutput _GetAreStateOutput = null;
 
         /// <summary>
-        /// Singal from Protection service handling
+        /// Signal from Protection service handling
         /// </summary>
         private static readonly ManualResetEvent _GetAreStateCompleted = new ManualResetEvent(false);
 

@@ -46,14 +46,10 @@ namespace ui.brain.ProtectionService
             ActivationInput activationInput,
             CommandCompletedHandler<ActivationInput, ActivationOutcome> activateDeviceCompletedHandler,
             object userState);
-        /// <summary>
-        /// The handler parameter is named as if for committing, but it is the completion for
-        /// cancelling.
-        /// </summary>
         void CancelJob(
             LoggingContext context,
             IdentityMessage jobIdentity,
-            CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted,
+            CommandCompletedHandler<IdentityMessage, SimpleStringMessage> cancelJobCompleted,
             object userState);
         void CommitJobForProcessing(
             LoggingContext context,
@@ -107,13 +103,10 @@ namespace ui.brain.ProtectionService
             JobFileListQuery fileListQuery,
             CommandCompletedHandler<JobFileListQuery, RestoreJobListMessage> getRestoreJobFileListCompleted,
             object userState);
-        /// <summary>
-        /// The handler parameter name says restore, but it receives the vault-erase job list.
-        /// </summary>
         void GetVaultEraseJobFileList(
             LoggingContext context,
             JobFileListQuery fileListQuery,
-            CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getRestoreJobFileListCompleted,
+            CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getVaultEraseJobFileListCompleted,
             object userState);
         void GetUserPolicyConfiguration(
             LoggingContext context,
@@ -178,13 +171,10 @@ namespace ui.brain.ProtectionService
             LoggingContext context,
             CommandCompletedHandler<NoInputMessage, ProxyContextMessage> getUserProxyCompletedHandler,
             object userState);
-        /// <summary>
-        /// The handler name says get, but it completes the save of userProxy.
-        /// </summary>
         void UserPolicySetUserProxy(
             LoggingContext context,
             WebProxyItem userProxy,
-            CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> getUserProxyCompletedHandler,
+            CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> setUserProxyCompletedHandler,
             object userState);
         void UserPolicyProcessingRuleQuery(
             LoggingContext context,

@@ -246,7 +246,7 @@ namespace ui.brain.ProtectionService
         /// </summary>
         private static void HeartBeatEvent()
         {
-            using (var methodLogging = new MethodLogging(new LoggingContext(false, "[HybridAppCommunication]", "Heartbeat event callback"), "CheckProtectionServiceIsReady.HeartBeatEvent"))
+            using (var methodLogging = new MethodLogging(new LoggingContext(false, "[HybridAppCommunication]", "Heartbeat event callback"), "ProtectionServiceWrapper.HeartBeatEvent"))
             {
                 if (methodLogging.MethodLogLevel == LogLevel.Diagnostic)
                 {
@@ -311,9 +311,9 @@ namespace ui.brain.ProtectionService
              _protectionService.Activation.ActivateDevice(context, activationInput, activateDeviceCompletedHandler, null);
         }
 
-        public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState)
+        public void CancelJob(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> cancelJobCompleted, object userState)
         {
-            _protectionService.Jobs.CancelJob(context, jobIdentity, commitJobForProcessingCompleted, userState);
+            _protectionService.Jobs.CancelJob(context, jobIdentity, cancelJobCompleted, userState);
         }
 
         public void CommitJobForProcessing(LoggingContext context, IdentityMessage jobIdentity, CommandCompletedHandler<IdentityMessage, SimpleStringMessage> commitJobForProcessingCompleted, object userState)
@@ -363,9 +363,9 @@ namespace ui.brain.ProtectionService
             _protectionService.UserPolicy.GetUserProxy(context, getUserProxyCompletedHandler, userState);
         }
 
-        public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> getUserProxyCompletedHandler, object userState)
+        public void UserPolicySetUserProxy(LoggingContext context, WebProxyItem userProxy, CommandCompletedHandler<ProxyContextMessage, SimpleOutputMessage> setUserProxyCompletedHandler, object userState)
         {
-            _protectionService.UserPolicy.SetUserProxy(context, userProxy, getUserProxyCompletedHandler, userState);
+            _protectionService.UserPolicy.SetUserProxy(context, userProxy, setUserProxyCompletedHandler, userState);
         }
 
         public void VerifyServiceCanWriteToLocation(LoggingContext context, VerifyServiceCanWriteToLocationInput verifyServiceCanWriteToLocationInput, CommandCompletedHandler<VerifyServiceCanWriteToLocationInput, VerifyServiceCanWriteToLocationOutput> verifyServiceCanWriteToLocationCompletedHandler, object userState)
@@ -393,9 +393,9 @@ namespace ui.brain.ProtectionService
             _protectionService.Jobs.GetRestoreJobFileList(context, fileListQuery, getRestoreJobFileListCompleted, userState);
         }
 
-        public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getRestoreJobFileListCompleted, object userState)
+        public void GetVaultEraseJobFileList(LoggingContext context, JobFileListQuery fileListQuery, CommandCompletedHandler<JobFileListQuery, VaultEraseJobListMessage> getVaultEraseJobFileListCompleted, object userState)
         {
-            _protectionService.Jobs.GetVaultEraseJobFileList(context, fileListQuery, getRestoreJobFileListCompleted, userState);
+            _protectionService.Jobs.GetVaultEraseJobFileList(context, fileListQuery, getVaultEraseJobFileListCompleted, userState);
         }
 
         /// <summary>
@@ -902,7 +902,7 @@ namespace ui.brain.ProtectionService
         /// Download progress uses the same TransferProcessingInformation type as uploads. This
         /// handler forwards to the download-specific brain method.
         /// </summary>
-        private void DownloadProcessingInformationChanged(TransferProcessingInformation uploadProcessingInformation)
+        private void DownloadProcessingInformationChanged(TransferProcessingInformation downloadProcessingInformation)
         {
             var loggingContext = new LoggingContext(true, "[HybridAppCommunication]", "Download Processing Information Changed");
             using (var methodLogging = new MethodLogging(loggingContext, "ProtectionServiceWrapper.DownloadProcessingInformationChanged"))
@@ -910,7 +910,7 @@ namespace ui.brain.ProtectionService
                 {
                     if (_brain != null)
                     {
-                        _brain.OnDownloadProcessingInformationChanged(loggingContext, uploadProcessingInformation);
+                        _brain.OnDownloadProcessingInformationChanged(loggingContext, downloadProcessingInformation);
                     }
                 }
                 catch (Exception ex)
@@ -939,7 +939,7 @@ namespace ui.brain.ProtectionService
                 catch (Exception ex)
                 {
                     methodLogging.LogException(LogLevel.Warning,
-                                    "Unexpected exception in _ProtectionServiceStatus_LocalDeviceStateChanged", ex);
+                                    "Unexpected exception in OnNewActivity", ex);
                 }
         }
 
